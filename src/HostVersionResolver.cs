@@ -23,11 +23,15 @@ namespace Jalmenex.Updater
                         return parsedVersion;
                     }
 
-                    return new Version(
+                    var fileVersion = new Version(
                         versionInfo.FileMajorPart,
                         versionInfo.FileMinorPart,
                         versionInfo.FileBuildPart,
                         versionInfo.FilePrivatePart);
+                    if (fileVersion != new Version(0, 0, 0, 0))
+                    {
+                        return fileVersion;
+                    }
                 }
             }
             catch

@@ -83,7 +83,7 @@ namespace Jalmenex.Updater
                     _parameters = list;
                 }
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 throw new UpdaterException(Properties.Resources.String1, e);
             }
@@ -124,15 +124,19 @@ namespace Jalmenex.Updater
             {
                 bool comparison = !string.IsNullOrEmpty(item.FileComparison);
                 string sourceFileName = Path.GetFullPath(
-                    string.IsNullOrEmpty(item.SourceFileName) ? item.Name : item.SourceFileName);
-                Version newVersion = AssemblyName.GetAssemblyName(
-                    comparison ? Path.GetFullPath(item.FileComparison) : sourceFileName).Version;
-                string? newVersionString = newVersion?.ToString();
-                if (newVersionString is null)
+                    string.IsNullOrEmpty(item.SourceFileName) ? item.Name : item.SourceFileName, sourcePath);
+                string version = string.Empty;
+                if (comparison || !string.IsNullOrEmpty(item.Version))
                 {
-                    throw new InvalidOperationException();
+                    Version newVersion = AssemblyName.GetAssemblyName(
+                        comparison ? Path.GetFullPath(item.FileComparison, sourcePath) : sourceFileName).Version;
+                    string? newVersionString = newVersion?.ToString();
+                    if (newVersionString is null)
+                    {
+                        throw new InvalidOperationException();
+                    }
+                    version = newVersionString;
                 }
-                string version = newVersionString;
                 config.Append("File: " + item.Name + " " + (File.Exists(sourceFileName)
                     ? Hash.ComputeMD5Checksum(sourceFileName)
                     : "0"));
@@ -287,9 +291,9 @@ namespace Jalmenex.Updater
             {
                 return true;
             }
-            catch(UpdaterException)
+            catch(UpdaterException e)
             {
-                return false;
+                return e.InnerException is IOException;
             }
         }
 
@@ -357,6 +361,7 @@ namespace Jalmenex.Updater
             {
                 try
                 {
+                    parameter.Error = null;
                     parameter.FileLoaded = CombineInside(_tmpFolder, parameter.Name);
                     string? directory = Path.GetDirectoryName(parameter.FileLoaded);
                     if (directory != null && !Directory.Exists(directory))
@@ -365,6 +370,10 @@ namespace Jalmenex.Updater
                     }
                     await DownloadParameterAsync(parameter)
                         .ConfigureAwait(false);
+                    if (parameter.Error is not null)
+                    {
+                        continue;
+                    }
 
                     if ((parameter.Flags & Flags.Delete) == 0
                         && !string.Equals(
@@ -390,11 +399,11 @@ namespace Jalmenex.Updater
                     {
                         File.Move(parameter.FileLoaded, targetFile);
                     }
-                    Interlocked.Increment(ref count);
+                    int loaded = Interlocked.Increment(ref count);
                     Trace.WriteLine("Файл " + parameter.Name + " загружен.");
                     _context.Post(
                         p => host.SetText(
-                            string.Format(Properties.Resources.String5, count, listUpdated.Count)),
+                            string.Format(Properties.Resources.String5, loaded, listUpdated.Count)),
                         null);
                 }
                 catch(Exception e)
