@@ -477,7 +477,8 @@ namespace Jalmenex.Updater
                     FileShare.Write,
                     4096,
                     FileOptions.Asynchronous);
-                using var reader = await OpenFileAsync(_baseAddress, param.Name)
+                using var reader = await OpenFileAsync(_baseAddress,
+                        string.IsNullOrEmpty(param.SourceFileName) ? param.Name : param.SourceFileName)
                     .ConfigureAwait(false);
                 await reader.CopyToAsync(writer)
                     .ConfigureAwait(false);

@@ -148,8 +148,10 @@ namespace Jalmenex.Updater.Tests
             server.Write("a.txt", "new a");
             server.Write("sub/b.txt", "new b");
             server.Write("c.txt", "c");
+            server.Write("d-src.txt", "new d");
             server.Write(Constants.ConfigFileName,
-                $"File: a.txt {MD5Of("new a")}\nFile: sub/b.txt {MD5Of("new b")}\nFile: c.txt {MD5Of("c")}\nFile: gone.txt 0 Delete\n");
+                $"File: a.txt {MD5Of("new a")}\nFile: sub/b.txt {MD5Of("new b")}\nFile: c.txt {MD5Of("c")}\n" +
+                $"File: d.txt {MD5Of("new d")}; SourceFileName: d-src.txt\nFile: gone.txt 0 Delete\n");
             server.Write("break.cfg", $"File: a.txt {MD5Of("new a")} BreakIfUpdated\nFile: c.txt {MD5Of("c")}\n");
             string app = NewFolder();
             File.WriteAllText(Path.Combine(app, "a.txt"), "old a");
@@ -159,13 +161,14 @@ namespace Jalmenex.Updater.Tests
 
             var list = await RunAsync(server, Constants.ConfigFileName, app, texts);
 
-            Assert.Equal(new[] { "a.txt", "sub/b.txt", "gone.txt" }, list.Select(p => p.Name));
+            Assert.Equal(new[] { "a.txt", "sub/b.txt", "d.txt", "gone.txt" }, list.Select(p => p.Name));
             Assert.All(list, p => Assert.Null(p.Error));
             Assert.Equal("new a", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.Equal("new b", File.ReadAllText(Path.Combine(app, "sub", "b.txt")));
             Assert.Equal("c", File.ReadAllText(Path.Combine(app, "c.txt")));
+            Assert.Equal("new d", File.ReadAllText(Path.Combine(app, "d.txt")));
             Assert.False(File.Exists(Path.Combine(app, "gone.txt")));
-            Assert.Equal(new[] { 1, 2, 3 }.Select(n => string.Format(Resource("String5"), n, 3)), texts);
+            Assert.Equal(new[] { 1, 2, 3, 4 }.Select(n => string.Format(Resource("String5"), n, 4)), texts);
 
             string second = NewFolder();
             File.WriteAllText(Path.Combine(second, "a.txt"), "old a");
