@@ -72,7 +72,7 @@ namespace Jalmenex.Updater.Tests
         }
 
         [Fact]
-        public async Task LoadConfigFile_MissingConfigOrServer_GivesString1()
+        public async Task LoadConfigFile_MissingConfig_GivesString1()
         {
             using var server = new FolderServer();
             var loader = new LoaderOfUpdates(server.BaseAddress, NewFolder());
