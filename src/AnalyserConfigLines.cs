@@ -16,12 +16,12 @@ namespace Jalmenex.Updater
                 Parameter parameter = null;
                 foreach (var item in line.Split(';'))
                 {
-                    string[] option = item.Trim().Split(':');
+                    string[] option = item.Trim().Split(':', 2);
                     if (option.Length < 1)
                     {
                         throw new InvalidOperationException("Один аргумент обязателен.");
                     }
-                    string value = option[1].Trim();
+                    string value = option.Length > 1 ? option[1].Trim() : string.Empty;
                     switch (option[0].ToLower())
                     {
                         case "file":

@@ -344,7 +344,8 @@ namespace Jalmenex.Updater
         /// <summary>
         /// Загружает файлы из списка
         /// </summary>
-        private async Task Run(IEnumerable<Parameter> parameters, string sourcePath, IHost host)
+        /// <param name="allParameters">Весь список, если файлы с ошибкой загружаются повторно</param>
+        private async Task Run(IEnumerable<Parameter> parameters, string sourcePath, IHost host, List<Parameter>? allParameters = null)
         {
             if (host is null)
             {
@@ -420,7 +421,7 @@ namespace Jalmenex.Updater
                             {
                                 return;
                             }
-                            if(errorParameters.Count > 0)
+                            if(allParameters is null && errorParameters.Count > 0)
                             {
                                 foreach(var ep in errorParameters)
                                 {
@@ -429,10 +430,11 @@ namespace Jalmenex.Updater
                                 await Run(
                                     errorParameters,
                                     sourcePath,
-                                    host).ConfigureAwait(false);
+                                    host,
+                                    listUpdated).ConfigureAwait(false);
                                 return;
                             }
-                            FireAllTasksCompleted(listUpdated);
+                            FireAllTasksCompleted(allParameters ?? listUpdated);
                         },
                         null);
                 }

@@ -83,9 +83,11 @@ namespace Jalmenex.Updater.Tests
         }
 
         [Fact]
-        public async Task AnalyzeConfigFile_RejectsBrokenLines()
+        public async Task AnalyzeConfigFile_KeepsValuesWithColons_AndRejectsBrokenLines()
         {
             var loader = new LoaderOfUpdates(string.Empty, NewFolder());
+            await loader.AnalyzeConfigFile(Text("File: a.exe 0 PostExecutable; SourceFileName: C:/upd/a.exe;"));
+            Assert.Equal("C:/upd/a.exe", loader.GetExecutableParameters().Single().SourceFileName);
 
             var noName = await Assert.ThrowsAsync<UpdaterException>(() => loader.AnalyzeConfigFile(Text("File:")));
             Assert.Equal(Resource("String7"), noName.Message);
@@ -179,10 +181,11 @@ namespace Jalmenex.Updater.Tests
         }
 
         [Fact]
-        public async Task Run_EndsWithErrorsForMissingAndOutsideFiles()
+        public async Task Run_EndsWithErrorsForMissingOutsideAndMismatchedFiles()
         {
             using var server = new FolderServer();
-            server.Write(Constants.ConfigFileName, "File: miss.txt 0123\nFile: ../outside.txt 0123\n");
+            server.Write(Constants.ConfigFileName, $"File: miss.txt 0123\nFile: ../outside.txt 0123\nFile: bad.txt {MD5Of("good")}\n");
+            server.Write("bad.txt", "bad");
             string root = NewFolder();
             string app = Path.Combine(root, "app");
             Directory.CreateDirectory(app);
@@ -190,11 +193,12 @@ namespace Jalmenex.Updater.Tests
 
             var list = await RunAsync(server, Constants.ConfigFileName, app, new List<string>());
 
-            Assert.Equal(new[] { "miss.txt", "../outside.txt" }, list.Select(p => p.Name));
+            Assert.Equal(new[] { "miss.txt", "../outside.txt", "bad.txt" }, list.Select(p => p.Name));
             Assert.StartsWith(string.Format(Resource("String3"), "miss.txt"), list[0].Error);
             Assert.Equal("local", File.ReadAllText(Path.Combine(app, "miss.txt")));
             Assert.Equal("Недопустимый путь файла: ../outside.txt", list[1].Error);
             Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
+            Assert.Equal(string.Format(Resource("String6"), "bad.txt"), list[2].Error);
         }
 
         [Fact]
