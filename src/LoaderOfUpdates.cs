@@ -129,12 +129,7 @@ namespace Jalmenex.Updater
                 {
                     Version newVersion = AssemblyName.GetAssemblyName(
                         comparison ? Path.GetFullPath(item.FileComparison, sourcePath) : sourceFileName).Version;
-                    string? newVersionString = newVersion?.ToString();
-                    if (newVersionString is null)
-                    {
-                        throw new InvalidOperationException();
-                    }
-                    version = newVersionString;
+                    version = newVersion?.ToString() ?? throw new InvalidOperationException();
                 }
                 config.Append("File: " + item.Name + " " + (File.Exists(sourceFileName)
                     ? Hash.ComputeMD5Checksum(sourceFileName)
